@@ -24,6 +24,23 @@ namespace BRIRONO.KioWare.Addins
         int m_nObjCounter = 0;
         bool m_bIsRefresh = false;
 
+        public BrowserAutoFill(WebBrowser br, KWAutoFill kwaf)
+        {
+            this.br = br;
+            this.kwaf = kwaf;
+
+            evtDocumentComplete = new DWebBrowserEvents2_DocumentCompleteEventHandler(Events_DocumentComplete);
+            br.DocumentComplete += evtDocumentComplete;
+
+            evtBeforeNavigate2 = new DWebBrowserEvents2_BeforeNavigate2EventHandler(Events_BeforeNavigate2);
+            br.BeforeNavigate2 += evtBeforeNavigate2;
+
+            evtDownloadBegin = new DWebBrowserEvents2_DownloadBeginEventHandler(Events_DownloadBegin);
+            br.DownloadBegin += evtDownloadBegin;
+
+            evtDownloadComplete = new DWebBrowserEvents2_DownloadCompleteEventHandler(Events_DownloadComplete);
+            br.DownloadComplete += evtDownloadComplete;
+        }
 
         public void Destroy()
         {
