@@ -38,20 +38,25 @@ namespace SHDocVw
             RaiseDocumentComplete(this);
         }
 
-        // Reloads the page, its fields back to the page's own values, with no navigation events.
+        // Reloads the page, its fields back to the page's own values, with no navigation events;
+        // its frames stay as they are.
         public void Refresh()
         {
             Raise(() => { if (DownloadBegin != null) DownloadBegin(); });
-            Load(LocationURL);
+            Document = Read(LocationURL);
             Raise(() => { if (DownloadComplete != null) DownloadComplete(); });
+        }
+
+        static HTMLDocumentClass Read(string url)
+        {
+            using (WebClient client = new WebClient())
+                return new HTMLDocumentClass(client.DownloadString(url));
         }
 
         void Load(string url)
         {
             LocationURL = url;
-            HTMLDocumentClass document;
-            using (WebClient client = new WebClient())
-                document = new HTMLDocumentClass(client.DownloadString(url));
+            HTMLDocumentClass document = Read(url);
             Document = document;
             Frames = new List<WebBrowser>();
             foreach (string src in document.frameSources)
