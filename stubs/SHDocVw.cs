@@ -27,9 +27,7 @@ namespace SHDocVw
         public void Navigate(string url)
         {
             RaiseBeforeNavigate2(this, url);
-            Raise(() => { if (DownloadBegin != null) DownloadBegin(); });
-            Load(url);
-            Raise(() => { if (DownloadComplete != null) DownloadComplete(); });
+            Download(() => Load(url));
             foreach (WebBrowser frame in Frames)
             {
                 RaiseBeforeNavigate2(frame, frame.LocationURL);
@@ -42,8 +40,13 @@ namespace SHDocVw
         // its frames stay as they are.
         public void Refresh()
         {
+            Download(() => Document = Read(LocationURL));
+        }
+
+        void Download(Action load)
+        {
             Raise(() => { if (DownloadBegin != null) DownloadBegin(); });
-            Document = Read(LocationURL);
+            load();
             Raise(() => { if (DownloadComplete != null) DownloadComplete(); });
         }
 
