@@ -68,6 +68,10 @@ namespace Tests
             Events.Startup();
             Assert.Contains("ERR: " + Name + ":\nCould not open addin registry key.", Log);
             Assert.Contains("ERR: " + Name + ":\nGetSettings failed.", Log);
+
+            Events.CreateBrowser(Marshal.GetIUnknownForObject(browser));
+            Assert.Equal("", Open("form.html"));
+            Assert.DoesNotContain("Browser event handler failed", Log);
         }
 
         [Fact]

@@ -20,7 +20,7 @@ namespace BRIRONO.KioWare.Addins
 
         private Dictionary<IntPtr, BrowserAutoFill> brList;
 
-        private AutoFillData[] afds;
+        private AutoFillData[] afds = new AutoFillData[0];
 
         public KWAutoFill()
         {
