@@ -114,6 +114,7 @@ namespace KWAddinUtilLib {
 		OnEndSessionDelegate _kwEndSess;
 
 		string _sessionId = string.Empty;
+		readonly object _sessionLock = new object();
 
 		KioWareAddin() {
 			Events.OnStartupEvent += OnStartup;
@@ -202,9 +203,7 @@ namespace KWAddinUtilLib {
 
 		public string GetSessionId() {
 			string ret;
-			// _sessionId is reassigned inside the lock, so each lock may be taken on a different
-			// string instance than the one another thread holds.
-			lock(_sessionId) {
+			lock(_sessionLock) {
 				ret = _sessionId;
 			}
 			return ret;
@@ -216,7 +215,7 @@ namespace KWAddinUtilLib {
 
 		public bool IsSessionActive() {
 			bool ret;
-			lock(_sessionId) {
+			lock(_sessionLock) {
 				ret = _sessionId.Length > 0;
 			}
 			return ret;
@@ -270,7 +269,7 @@ namespace KWAddinUtilLib {
 		}
 
 		void OnStartSession() {
-			lock(_sessionId) {
+			lock(_sessionLock) {
 				_sessionId = "Sess_" + Util.GetDateTime(true);
 			}
 			if(_kwStartSess != null) {
@@ -279,7 +278,7 @@ namespace KWAddinUtilLib {
 		}
 
 		void OnEndSession() {
-			lock(_sessionId) {
+			lock(_sessionLock) {
 				_sessionId = string.Empty;
 			}
 			if(_kwEndSess != null) {
