@@ -381,7 +381,7 @@ namespace KWAddinUtilLib {
 		public static string GetKioWareInstallDir() {
 			// The default value of the KioWare key is read. An empty string is returned when it is
 			// missing; otherwise the path ends with a backslash.
-			string kiowareLoc = @"HKEY_LOCAL_MACHINE\Software\KioWare" + string.Empty;
+			string kiowareLoc = @"HKEY_LOCAL_MACHINE\Software\KioWare";
 			try {
 				kiowareLoc = Registry.GetValue(kiowareLoc, string.Empty, null) as string;
 			}
@@ -525,7 +525,7 @@ namespace KWAddinUtilLib {
 				s = (char) b;
 				// CR, LF and other non-printing bytes are written as their number in brackets,
 				// e.g. a newline becomes "[10]".
-				if(char.IsLetterOrDigit(s) || char.IsSymbol(s) || (((char.IsWhiteSpace(s) && s != '\n' && s != '\r')) || char.IsSeparator(s) || char.IsPunctuation(s))) {
+				if(char.IsLetterOrDigit(s) || char.IsSymbol(s) || (char.IsWhiteSpace(s) && s != '\n' && s != '\r') || char.IsSeparator(s) || char.IsPunctuation(s)) {
 					sb.Append(s);
 				}
 				else {
@@ -552,7 +552,7 @@ namespace KWAddinUtilLib {
 				}
 				int r;
 				while(true) {
-					r = fs.Read(buf, 0, 1024*100);
+					r = fs.Read(buf, 0, buf.Length);
 					if(r == 0) {
 						break;
 					}
