@@ -6,7 +6,7 @@ namespace BRIRONO.KioWare.Addins
         public const string BuildMachine = "AVM";
 
         /// <summary>
-        /// Build stamp constants, compiled in as literals; nothing here reads them at run time.
+        /// Build stamp constants; KioWareAddin reads BuildTime and RevisionString by reflection.
         /// </summary>
         public const string RevisionString = "599:600M";
         public const int RevisionNumber = 600;
